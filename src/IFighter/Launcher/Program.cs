@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Windows.Forms;
 
@@ -17,6 +18,14 @@ namespace IFighter.Launcher
             // The trailing separator is trimmed so later Path.Combine calls never produce a
             // doubled slash.
             u.AppDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+            // 설정 파일(IFighterLauncher.exe.config)에 Manifest와 AllowLocal이 함께 있으면 그 서버를 쓴다.
+            string manifest = ConfigurationManager.AppSettings["Manifest"];
+            string allowLocal = ConfigurationManager.AppSettings["AllowLocal"];
+            if (manifest != null && allowLocal != null)
+            {
+                u.Manifest = manifest;
+                bool.TryParse(allowLocal, out u.AllowLocal);
+            }
             string launchNotice = null;
             for (int i = 0; i < args.Length; i++)
             {
