@@ -80,7 +80,7 @@ namespace IFighter.Launcher.Tests
             Assert.Equal("1.1", PatchApplier.ReadVersion(app));
         }
 
-        static PatchFile Entry(string path, string content)
+        internal static PatchFile Entry(string path, string content)
         {
             byte[] data = Encoding.UTF8.GetBytes(content);
             return new PatchFile { Path = path, Size = data.Length, PackedSize = Gzip(content).Length, Sha256 = PatchApplier.Sha256Hex(data) };

@@ -33,8 +33,8 @@ namespace IFighter.Launcher.Tests
             File.WriteAllText(Path.Combine(_app, "version.txt"), "1.0\n");
             File.WriteAllText(Path.Combine(_app, "files.txt"), PatchApplier.FormatList(new[]
             {
-                new PatchFile { Path = "IFighter.exe", Size = 8, PackedSize = 8, Sha256 = PatchApplier.Sha256Hex(File.ReadAllBytes(Path.Combine(_app, "IFighter.exe"))) },
-                new PatchFile { Path = "old.dat", Size = 8, PackedSize = 8, Sha256 = PatchApplier.Sha256Hex(File.ReadAllBytes(Path.Combine(_app, "old.dat"))) },
+                PatchApplierTests.Entry("IFighter.exe", "game 1.0"),
+                PatchApplierTests.Entry("old.dat", "old data"),
             }));
         }
 
@@ -44,9 +44,9 @@ namespace IFighter.Launcher.Tests
             Directory.Delete(_dir, true);
         }
 
-        private Updater NewUpdater(string manifest, bool requireSignature = false)
+        private Updater NewUpdater(string manifest)
         {
-            return new Updater { AppDir = _app, Manifest = manifest, AllowLocal = true, RequireSignature = requireSignature };
+            return new Updater { AppDir = _app, Manifest = manifest, AllowLocal = true, RequireSignature = false };
         }
 
         private static int FreePort()
