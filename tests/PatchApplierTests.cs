@@ -55,8 +55,9 @@ namespace IFighter.Launcher.Tests
             string stage = Directory.CreateDirectory(Path.Combine(_dir, "stage")).FullName;
             File.WriteAllText(Path.Combine(app, "old.dat"), "old");
             File.WriteAllText(Path.Combine(app, "user.txt"), "mine");
+            File.WriteAllText(Path.Combine(app, "sub"), "now a folder");
             File.WriteAllText(Path.Combine(app, "IFighterLauncher.exe"), "launcher 1");
-            File.WriteAllText(Path.Combine(app, "files.txt"), PatchApplier.FormatList(new[] { Entry("old.dat", "old"), Entry("IFighterLauncher.exe", "launcher 1") }));
+            File.WriteAllText(Path.Combine(app, "files.txt"), PatchApplier.FormatList(new[] { Entry("old.dat", "old"), Entry("sub", "now a folder"), Entry("IFighterLauncher.exe", "launcher 1") }));
 
             var shared1 = Entry("a.dat", "shared");
             var shared2 = Entry("sub/b.dat", "shared");

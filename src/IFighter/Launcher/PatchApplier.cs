@@ -308,20 +308,7 @@ namespace IFighter.Launcher
             var wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (PatchFile f in all) wanted.Add(f.Path);
 
-            // 같은 해시를 쓰는 파일이 여럿이면 마지막 것만 준비 파일을 옮기고 나머지는 복사한다.
-            var uses = new Dictionary<string, int>(StringComparer.Ordinal);
-            // Counts how many changed paths use each hash. Place moves the staged file on the last
-            // use and copies it before that, so earlier copies still find their source.
-            foreach (PatchFile f in changed) { int n; uses.TryGetValue(f.Sha256, out n); uses[f.Sha256] = n + 1; }
-
-            PatchFile version = null;
-            foreach (PatchFile f in changed)
-            {
-                // Held back so it can be placed after everything else.
-                if (string.Equals(f.Path, VersionFile, StringComparison.OrdinalIgnoreCase)) { version = f; continue; }
-                Place(stageDir, appDir, f, uses, runningExe);
-            }
-            // 지우지 못한 파일은 무시한다.
+            // 옛 파일이 새 폴더 자리를 막지 않도록 배치보다 먼저 지운다. 지우지 못한 파일은 무시한다.
             foreach (string rel in installed)
             {
                 // Deletes only what the old files.txt listed, so files the user added are never
@@ -337,6 +324,20 @@ namespace IFighter.Launcher
                 }
                 catch (IOException) { }
                 catch (UnauthorizedAccessException) { }
+            }
+
+            // 같은 해시를 쓰는 파일이 여럿이면 마지막 것만 준비 파일을 옮기고 나머지는 복사한다.
+            var uses = new Dictionary<string, int>(StringComparer.Ordinal);
+            // Counts how many changed paths use each hash. Place moves the staged file on the last
+            // use and copies it before that, so earlier copies still find their source.
+            foreach (PatchFile f in changed) { int n; uses.TryGetValue(f.Sha256, out n); uses[f.Sha256] = n + 1; }
+
+            PatchFile version = null;
+            foreach (PatchFile f in changed)
+            {
+                // Held back so it can be placed after everything else.
+                if (string.Equals(f.Path, VersionFile, StringComparison.OrdinalIgnoreCase)) { version = f; continue; }
+                Place(stageDir, appDir, f, uses, runningExe);
             }
             string fp = Path.Combine(appDir, ListFile);
             string tmp = fp + ".new";
