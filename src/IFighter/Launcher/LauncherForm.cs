@@ -276,7 +276,7 @@ namespace IFighter.Launcher
         {
             try
             {
-                ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(_updater.AppDir, "IFighter.exe"))
+                ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(_updater.AppDir, PatchApplier.GameExe))
                 {
                     Arguments = "\"" + (_updater.LaunchUrl ?? "").Replace("\\", "%5C").Replace("\"", "%22") + "\" -launcher",
                     WorkingDirectory = _updater.AppDir,
@@ -298,7 +298,7 @@ namespace IFighter.Launcher
         {
             try
             {
-                using (Process.Start(new ProcessStartInfo("https://game.example/") { UseShellExecute = true })) { }
+                using (Process.Start(new ProcessStartInfo(Updater.HomeUrl) { UseShellExecute = true })) { }
             }
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException)
             {

@@ -170,7 +170,7 @@ namespace IFighter.Launcher
             try
             {
                 string p = Path.Combine(appDir, ListFile);
-                if (!File.Exists(p) || new FileInfo(p).Length > 2L * 1024 * 1024) return paths;
+                if (!File.Exists(p) || new FileInfo(p).Length > MaxListBytes) return paths;
                 foreach (string raw in File.ReadAllLines(p, Encoding.UTF8))
                 {
                     string[] c = raw.TrimEnd('\r').Split(new[] { ' ' }, 4);

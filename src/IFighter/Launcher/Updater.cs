@@ -78,7 +78,7 @@ namespace IFighter.Launcher
             PatchApplier.CleanLeftovers(AppDir);   // 한 번도 완주하지 못한 패치의 흔적을 비운다
 
             string installed = PatchApplier.ReadVersion(AppDir);
-            bool hasGame = File.Exists(Path.Combine(AppDir, "IFighter.exe"));
+            bool hasGame = File.Exists(Path.Combine(AppDir, PatchApplier.GameExe));
             Log("installed version: '" + installed + "', game present: " + hasGame);
 
             Status("버전을 확인하는 중...");
@@ -102,7 +102,7 @@ namespace IFighter.Launcher
                 return Fail("패치 주소가 올바르지 않습니다.");
             // The trusted-URL check and the signature check both run before anything is downloaded
             // from manifest.Url.
-            if (RequireSignature && !manifest.HasValidSignature("ifighter-files-v1"))
+            if (RequireSignature && !manifest.HasValidSignature(PatchManifest.FilesPurpose))
                 return Fail("패치 정보의 서명이 올바르지 않습니다.");
 
             string error = Install(manifest, cancel);
@@ -113,9 +113,9 @@ namespace IFighter.Launcher
 
         private string Install(PatchManifest m, CancellationToken cancel)
         {
-            // The file list must fit under 2 MiB (2L << 20 = 2,097,152 bytes), which also keeps
+            // The file list must fit under MaxListBytes (2 MiB = 2,097,152 bytes), which also keeps
             // the (int) cast in the next call from overflowing.
-            if (m.Size > 2L << 20)
+            if (m.Size > PatchApplier.MaxListBytes)
                 return "패치 정보가 올바르지 않습니다.";
 
             byte[] fileBytes = FetchBytes(m.Url, (int)m.Size);
@@ -125,8 +125,8 @@ namespace IFighter.Launcher
             string json = new UTF8Encoding(false).GetString(fileBytes);
             if (!PatchApplier.TryParseList(json, out List<PatchFile> files))
                 return "패치 정보가 올바르지 않습니다.";
-            PatchFile exeEntry = Find(files, "IFighter.exe");
-            PatchFile verEntry = Find(files, "version.txt");
+            PatchFile exeEntry = Find(files, PatchApplier.GameExe);
+            PatchFile verEntry = Find(files, PatchApplier.VersionFile);
             // The list's version.txt entry must hash to the manifest version plus a newline, so a
             // list cannot be paired with a different version than the one the manifest announced.
             if (exeEntry == null || verEntry == null || verEntry.Sha256 != PatchApplier.Sha256Hex(Encoding.ASCII.GetBytes(m.Version + "\n")))
@@ -150,7 +150,7 @@ namespace IFighter.Launcher
             Log("files to get: " + missing.Count + " of " + files.Count
                 + " (" + (packedTotal / 1024) + " KB to download)");
 
-            string work = Path.Combine(AppDir, "_patch");
+            string work = Path.Combine(AppDir, PatchApplier.WorkDir);
             string stage = Path.Combine(work, "stage");
             Directory.CreateDirectory(stage);
 
@@ -262,7 +262,7 @@ namespace IFighter.Launcher
 
         private UpdateResult Ready(bool patched)
         {
-            if (!File.Exists(Path.Combine(AppDir, "IFighter.exe")))
+            if (!File.Exists(Path.Combine(AppDir, PatchApplier.GameExe)))
                 return Fail("게임 파일이 없습니다.\n홈페이지에서 설치파일을 다시 받아 설치해 주세요.");
 
             if (LaunchUrl == null)
