@@ -11,7 +11,7 @@ namespace IFighter.Launcher
     // 풀 설치가 아닌 증분 패치를 적용하는 엔진.
     //
     // 서버가 files.txt(경로·해시·크기 목록)와 바뀐 파일을 gz로 압축한
-    // blobs/<sha>.bin을 내보낸다. 로컬 files.txt와 대조해
+    // files/<sha>.bin을 내보낸다. 로컬 files.txt와 대조해
     // 다른 것만 받아 해시로 검증한 뒤, 새 목록에 없는 파일을 정리하고 files.txt를
     // 새로 쓴다.
     public static class PatchApplier
@@ -249,16 +249,16 @@ namespace IFighter.Launcher
                         byte[] buf = new byte[81920];
                         // Counts down from the listed size, so a stream longer than the list fails
                         // at the first extra byte instead of after filling the disk.
-                        long wrote = f.Size;
+                        long left = f.Size;
                         int n;
                         while ((n = gz.Read(buf, 0, buf.Length)) > 0)
                         {
-                            wrote -= n;
-                            if (wrote < 0) throw new InvalidDataException("받은 파일이 목록보다 큽니다: " + f.Path);
+                            left -= n;
+                            if (left < 0) throw new InvalidDataException("받은 파일이 목록보다 큽니다: " + f.Path);
                             sha.TransformBlock(buf, 0, n, null, 0);
                             fs.Write(buf, 0, n);
                         }
-                        if (wrote != 0) throw new InvalidDataException("받은 파일이 목록보다 작습니다: " + f.Path);
+                        if (left != 0) throw new InvalidDataException("받은 파일이 목록보다 작습니다: " + f.Path);
                     }
                     // The hash is finalized only after the file stream is closed. If anything
                     // fails, the finally block deletes the partial target.

@@ -33,10 +33,10 @@ namespace IFighter.Launcher
                 // 인자를 위치로 세지 않고 실행 주소인지로 판별한다.
                 if (RenteRix.Shared.Net.LaunchUrl.IsLaunchUrl(a))
                 {
-                    string h; string pw; int p;
-                    // Only the check result is used here. The parsed host, password and port are
+                    string token; string host; int port;
+                    // Only the check result is used here. The parsed token, host and port are
                     // thrown away.
-                    if (IsPassable(a) && RenteRix.Shared.Net.LaunchUrl.TryParse(a, out h, out pw, out p))
+                    if (IsPassable(a) && RenteRix.Shared.Net.LaunchUrl.TryParse(a, out token, out host, out port))
                     {
                         u.LaunchUrl = a;
                     }

@@ -122,8 +122,8 @@ namespace IFighter.Launcher
             if (fileBytes == null || fileBytes.Length != m.Size || PatchApplier.Sha256Hex(fileBytes) != m.Sha256)
                 return "패치 정보를 받지 못했습니다.\n다시 시도해 주세요.";
 
-            string json = new UTF8Encoding(false).GetString(fileBytes);
-            if (!PatchApplier.TryParseList(json, out List<PatchFile> files))
+            string listText = new UTF8Encoding(false).GetString(fileBytes);
+            if (!PatchApplier.TryParseList(listText, out List<PatchFile> files))
                 return "패치 정보가 올바르지 않습니다.";
             PatchFile exeEntry = Find(files, PatchApplier.GameExe);
             PatchFile verEntry = Find(files, PatchApplier.VersionFile);
@@ -135,15 +135,15 @@ namespace IFighter.Launcher
             Status("파일을 확인하는 중...");
             long totalBytes = 0;
             foreach (PatchFile f in files) totalBytes += f.Size;
-            long checked_ = 0;
+            long checkedBytes = 0;
             List<PatchFile> missing = new List<PatchFile>();
             foreach (PatchFile f in files)
             {
                 cancel.ThrowIfCancellationRequested();
                 if (!PatchApplier.Matches(AppDir, f))
                     missing.Add(f);
-                checked_ += f.Size;
-                Progress(checked_, totalBytes);
+                checkedBytes += f.Size;
+                Progress(checkedBytes, totalBytes);
             }
             long packedTotal = 0, bytesNeeded = 0;
             foreach (PatchFile f in missing) { packedTotal += f.PackedSize; bytesNeeded += f.Size; }
@@ -176,7 +176,7 @@ namespace IFighter.Launcher
             catch (IOException) { }
 
             // Blobs are fetched from a files/ folder next to the file list, for example
-            // ".../download/list.json" becomes ".../download/files/".
+            // ".../download/files.txt" becomes ".../download/files/".
             string baseUrl = m.Url.Substring(0, m.Url.LastIndexOf('/') + 1) + "files/";
             long done = 0;
             HashSet<string> fetched = new HashSet<string>(StringComparer.Ordinal);
@@ -243,7 +243,7 @@ namespace IFighter.Launcher
             Status("패치 " + m.Version + " 설치 중...");
             // Installation runs only after every blob is staged and the game has closed; the
             // launcher's own path is passed to Apply.
-            PatchApplier.Apply(stage, AppDir, files, missing, json, Process.GetCurrentProcess().MainModule.FileName);
+            PatchApplier.Apply(stage, AppDir, files, missing, listText, Process.GetCurrentProcess().MainModule.FileName);
             Log("patched to " + m.Version + " (" + missing.Count + " files)");
 
             // Failing to delete the work folder does not fail the patch; CleanLeftovers on the
