@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using RenteRix.Shared.Net;
 
 namespace IFighter.Launcher
 {

@@ -1,6 +1,3 @@
-using System.IO;
-using RenteRix.Shared.Net;
-
 namespace IFighter.Launcher
 {
     // 패치 파일 목록의 한 항목.

@@ -98,14 +98,14 @@ namespace RenteRix.Shared.Net
         }
 
         // 서명 대상 문안. Url을 넣어 다른 서명 있는 매니페스트에 경로만 붙여 바꿔치기하지 못하게 한다.
-        public string SignedText(string purpose = PatchManifest.InstallerPurpose)
+        public string SignedText(string purpose = InstallerPurpose)
         {
             return purpose + "\n" + Version + "\n" + Sha256 + "\n" +
                    Size.ToString(CultureInfo.InvariantCulture) + "\n" + Url;
         }
 
         // 내장 공개키로 sig를 검증한다.
-        public bool HasValidSignature(string purpose = PatchManifest.InstallerPurpose)
+        public bool HasValidSignature(string purpose = InstallerPurpose)
         {
             if (string.IsNullOrEmpty(Signature)) return false;
             try
