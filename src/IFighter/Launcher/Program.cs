@@ -33,10 +33,9 @@ namespace IFighter.Launcher
                 // 인자를 위치로 세지 않고 실행 주소인지로 판별한다.
                 if (RenteRix.Shared.Net.LaunchUrl.IsLaunchUrl(a))
                 {
-                    string token; string host; int port;
                     // Only the check result is used here. The parsed token, host and port are
                     // thrown away.
-                    if (IsPassable(a) && RenteRix.Shared.Net.LaunchUrl.TryParse(a, out token, out host, out port))
+                    if (IsPassable(a) && RenteRix.Shared.Net.LaunchUrl.TryParse(a, out _, out _, out _))
                     {
                         u.LaunchUrl = a;
                     }
